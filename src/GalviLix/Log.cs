@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+
+namespace GalviLix
+{
+    /// <summary>Log de diagnóstico em arquivo: sem ele o Wi-Fi inteiro (probe/descoberta/join) fica invisível.
+    /// Arquivo em %LOCALAPPDATA%\GalviLix\galvilix.log; apagado ao passar de 512 KB.</summary>
+    public static class Log
+    {
+        private static readonly string Path_ = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalviLix", "galvilix.log");
+        /// <summary>
+        /// Callers on pool threads and the UI thread share one file; the lock keeps size check,
+        /// delete and append together.
+        /// </summary>
+        private static readonly object Lock = new object();
+        public static void Info(string msg)
+        {
+            try
+            {
+                lock (Lock)
+                {
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_));
+                    var fi = new FileInfo(Path_);
+                    // Past 512 KB the whole log is deleted rather than trimmed, so earlier history
+                    // is lost.
+                    if (fi.Exists && fi.Length > 512 * 1024) File.Delete(Path_);
+                    File.AppendAllText(Path_, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {msg}\r\n");
+                }
+            }
+            catch { }
+        }
+    }
+}
