@@ -111,14 +111,14 @@ namespace GalviLix
             // Captured so a result found before a network change is discarded instead of
             // overwriting the new network's host.
             int generation = _networkGeneration;
-            string saved = _settings.LastApiHost, current = _currentApiHost;
+            string saved = _settings.LastApiHost, current = _currentApiHost, ap = _settings.ApHost;
             _probeCts?.Cancel();
             var cts = _probeCts = new CancellationTokenSource();
             _ = Task.Run(async () =>
             {
                 string apiHost = null;
                 // Any failure in discovery counts as "no pedal found".
-                try { apiHost = await FindPedal(current, saved, cts.Token); } catch { }
+                try { apiHost = await FindPedal(current, saved, ap, cts.Token); } catch { }
                 Post(() =>
                 {
                     _probing = false;
@@ -147,7 +147,7 @@ namespace GalviLix
         /// paralelo o último host, o gateway do AP e o mDNS. Não-AP da mesma unidade vence;
         /// um host via AP abre uma janela curta antes de virar o escolhido.
         /// </summary>
-        private static async Task<string> FindPedal(string current, string saved, CancellationToken ct)
+        private static async Task<string> FindPedal(string current, string saved, string ap, CancellationToken ct)
         {
             var session = current != null ? await PedalProbe.Probe(current, ct) : null;
             // A live session off the AP is taken immediately; an AP session is only kept as
@@ -159,7 +159,7 @@ namespace GalviLix
             // The list holds hosts to probe directly; the set holds every host already probed, so
             // the mDNS pass never probes one twice.
             if (!string.IsNullOrEmpty(saved) && saved != current) skip.Add(saved);
-            if (!skip.Contains("http://192.168.4.1") && "http://192.168.4.1" != current) skip.Add("http://192.168.4.1");
+            if (!skip.Contains(ap) && ap != current) skip.Add(ap);
             var dead = new HashSet<string>(skip, StringComparer.OrdinalIgnoreCase);
             if (current != null) dead.Add(current);
 

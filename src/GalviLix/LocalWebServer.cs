@@ -105,7 +105,7 @@ namespace GalviLix
             while (!ct.IsCancellationRequested)
             {
                 TcpClient client;
-                try { client = await listener.AcceptTcpClientAsync(ct); }
+                try { client = await listener.AcceptTcpClientAsync(); }
                 catch { break; }
                 // Each connection is served on its own task so a slow keep-alive client never
                 // blocks accepting.

@@ -120,14 +120,14 @@ public static class MdnsDiscovery
             string name = ReadName(p, ref off);
             // Parsing stops at the first record that would run past the packet end. Records read
             // before it are still kept, and any match is taken only from those.
-            if (off + 10 > p.Length) return;
+            if (off + 10 > p.Length) break;
             ushort type = (ushort)((p[off] << 8) | p[off + 1]);
             int rdLen = (p[off + 8] << 8) | p[off + 9];
             off += 10;
-            if (off + rdLen > p.Length) return;
+            if (off + rdLen > p.Length) break;
             // DataOffset keeps the absolute position, because names inside RDATA can use
             // compression pointers that point into the whole packet.
-            records.Add(new Rec { Name = name, Type = type, Data = p[off..(off + rdLen)], DataOffset = off });
+            records.Add(new Rec { Name = name, Type = type, Data = p.AsSpan(off, rdLen).ToArray(), DataOffset = off });
             off += rdLen;
         }
 

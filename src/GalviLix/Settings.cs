@@ -25,6 +25,9 @@ namespace GalviLix
             catch { _kv = new Dictionary<string, string>(); }
         }
 
+        /// <summary>Gateway do AP próprio do pedal ("apHost"); só leitura.</summary>
+        public string ApHost => _kv.TryGetValue("apHost", out var v) ? v : "http://192.168.4.1";
+
         public string LastApiHost
         {
             get => _kv.TryGetValue("lastApiHost", out var v) ? v : null;
