@@ -50,7 +50,10 @@ static class Env
         return new Settings();
     }
 
-    public static string Log => File.Exists(Path.Combine(AppData, "galvilix.log")) ? File.ReadAllText(Path.Combine(AppData, "galvilix.log")) : "";
+    public static string Log
+    {
+        get { string file = Path.Combine(AppData, "galvilix.log"); return File.Exists(file) ? File.ReadAllText(file) : ""; }
+    }
 }
 
 /// O programa num processo seu, como o README o inicia (Program.Main, web/ ao lado do exe). A página
