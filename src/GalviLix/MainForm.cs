@@ -129,13 +129,13 @@ public sealed partial class MainForm : Form, IEditorHost
         // Só navega dentro do editor local; links externos vão para o navegador padrão.
         core.NavigationStarting += (_, e) =>
         {
-            // Anything not served by the local server on its port is blocked in the view. file:
-            // URLs are only cancelled and never handed to the shell, so a local path cannot be
-            // opened by its default program.
+            // Anything not served by the local server on its port is blocked in the view. Only
+            // http and https go to the shell; file: and other protocols are only cancelled, so a
+            // local path or program cannot be opened by its default handler.
             if (!IsTrustedLocal(e.Uri))
             {
                 e.Cancel = true;
-                if (!e.Uri.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+                if (IsWebLink(e.Uri))
                 {
                     try { Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); }
                     catch { }
@@ -148,11 +148,12 @@ public sealed partial class MainForm : Form, IEditorHost
             _serial?.CloseAll();
         };
 
-        // "window.open"/_blank vai para o navegador padrão.
+        // "window.open"/_blank vai para o navegador padrão (só http/https; o resto é ignorado).
         core.NewWindowRequested += (_, e) =>
         {
             e.Handled = true;
-            try { Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); } catch { }
+            if (IsWebLink(e.Uri))
+                try { Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); } catch { }
         };
         core.NavigationCompleted += (_, e) =>
         {
@@ -235,6 +236,10 @@ public sealed partial class MainForm : Form, IEditorHost
         _editorLoaded = false;
         _web.CoreWebView2.Navigate(new Uri(_server.BaseUrl, "index.html").ToString());
     }
+
+    // Only web addresses may be handed to the default browser.
+    private static bool IsWebLink(string url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
 
     // Only the page served by the local server is trusted.
     private bool IsTrustedLocal(string url)

@@ -1,7 +1,8 @@
 // Substituto do runtime WebView2 (motor do Edge), que só roda no Windows. Sem motor de script:
 // Navigate busca a página por HTTP; ExecuteScriptAsync escreve o script, uma linha, na saída
 // padrão; depois da primeira página carregada, cada linha da entrada padrão é o que a página faz:
-// "{..." é uma mensagem postada (WebMessageReceived), outra linha é um endereço clicado.
+// "{..." é uma mensagem postada (WebMessageReceived), "window.open X" pede uma janela nova para X
+// (NewWindowRequested), outra linha é um endereço clicado.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -38,8 +39,8 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
-#pragma warning disable CS0067 // sem motor, nada abre janela, cai ou baixa arquivo
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
+#pragma warning disable CS0067 // sem motor, nada cai ou baixa arquivo
         public event EventHandler<CoreWebView2ProcessFailedEventArgs>? ProcessFailed;
         public event EventHandler<CoreWebView2DownloadStartingEventArgs>? DownloadStarting;
 #pragma warning restore CS0067
@@ -94,7 +95,8 @@ namespace Microsoft.Web.WebView2.Core
             _page.Start();
         }
 
-        /// <summary>A página: cada linha da entrada padrão é uma mensagem postada ou um link clicado.</summary>
+        /// <summary>A página: cada linha da entrada padrão é uma mensagem postada, uma janela nova pedida
+        /// ou um link clicado.</summary>
         private void ReadPage()
         {
             string? line;
@@ -106,6 +108,8 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     if (act.StartsWith("{", StringComparison.Ordinal))
                         WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, act));
+                    else if (act.StartsWith("window.open ", StringComparison.Ordinal))
+                        NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs(act.Substring(12).Trim()));
                     else
                         Navigate(act);
                 }, null);
@@ -146,7 +150,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     {
-        public string Uri { get; } = "";
+        internal CoreWebView2NewWindowRequestedEventArgs(string uri) => Uri = uri;
+        public string Uri { get; }
         public bool Handled { get; set; }
     }
 
