@@ -17,6 +17,7 @@ public sealed class NativeSerialBridge : IDisposable
     private readonly Dictionary<string, OpenPort> _open = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Task> _closing = new(StringComparer.OrdinalIgnoreCase);
     private HashSet<string> _known = new(StringComparer.OrdinalIgnoreCase);
+    private int _closeAlls;   // sobe a cada CloseAll: um open que termina depois nao fica registrado
 
     public NativeSerialBridge(IEditorHost host)
     {
@@ -43,6 +44,7 @@ public sealed class NativeSerialBridge : IDisposable
     /// <summary>Fecha as portas na navegacao de pagina (voltar pra galeria, etc).</summary>
     public void CloseAll()
     {
+        _closeAlls++;
         // Copies the keys first, because ClosePort removes entries from _open while the loop runs.
         foreach (var id in _open.Keys.ToList())
         {
@@ -143,6 +145,7 @@ public sealed class NativeSerialBridge : IDisposable
         // The pending close is read here, on the UI thread, before Task.Run. The background task
         // then never touches _closing.
         _closing.TryGetValue(portId, out var pendingClose);
+        int closeAlls = _closeAlls;
         // Antes de abrir, espera o fechamento pendente da mesma porta (teto 2 s).
         _ = Task.Run(async () =>
         {
@@ -175,7 +178,8 @@ public sealed class NativeSerialBridge : IDisposable
             var op = new OpenPort { Info = info, Port = sp };
             // _open is only changed on the UI thread, through Post or directly from Handle. So the
             // background task hands the new port back instead of writing the dictionary itself.
-            Post(() => { _open[portId] = op; Reply(id, true, true); });
+            // A CloseAll (navigation, exit) since the open began closes it again, with no reply.
+            Post(() => { _open[portId] = op; if (closeAlls == _closeAlls) Reply(id, true, true); else ClosePort(portId); });
             // The read loop starts only after the port is queued for registration in _open. Posted
             // actions run in order, so data posted by the loop comes after the open reply.
             _ = ReadLoop(op);
@@ -280,6 +284,8 @@ public sealed class NativeSerialBridge : IDisposable
         // Ignores ports already closed, so a read error after a deliberate close sends no event.
         if (!_open.ContainsKey(portId)) return;
         ClosePort(portId);
+        // The event is sent here, so the next poll must not report the same port gone again.
+        _known.Remove(portId);
         _host.RunJs($"window.__galvilixSerialEvent && window.__galvilixSerialEvent('disconnect', {JsonSerializer.Serialize(portId)})");
     }
 
