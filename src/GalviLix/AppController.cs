@@ -53,15 +53,16 @@ namespace GalviLix
             NetworkChange.NetworkAddressChanged += OnNetworkChanged;
             // Availability changes carry no address event, so they are routed through the same
             // signature check and debounce.
-            NetworkChange.NetworkAvailabilityChanged += (_, _) => OnNetworkChanged(null, EventArgs.Empty);
+            NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
+            // Records the network baseline, so the first real change re-probes.
+            OnNetworkChanged(null, EventArgs.Empty);
             StartIdleProbe();
         }
 
         public void Dispose()
         {
             NetworkChange.NetworkAddressChanged -= OnNetworkChanged;
-            // NetworkAvailabilityChanged was subscribed with a lambda and stays attached after
-            // Dispose.
+            NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
             _idleCts?.Cancel(); _reprobeCts?.Cancel(); _probeCts?.Cancel();
         }
 
@@ -242,6 +243,8 @@ namespace GalviLix
 
         // --- rede: debounce + re-probe ---
 
+        private void OnNetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e) => OnNetworkChanged(sender, e);
+
         private void OnNetworkChanged(object sender, EventArgs e)
         {
             string sig;
@@ -259,7 +262,8 @@ namespace GalviLix
             catch { sig = DateTime.UtcNow.Ticks.ToString(); }
             Post(() =>
             {
-                // The first event only records the baseline and triggers no re-probe.
+                // The first call (from the constructor) only records the baseline and triggers no
+                // re-probe.
                 if (_lastNetSignature == null) { _lastNetSignature = sig; return; }
                 if (_lastNetSignature == sig) return; // spam de evento sem mudança real
                 _lastNetSignature = sig;
