@@ -156,19 +156,19 @@ namespace GalviLix
             if (session != null && !session.ViaAp) return session.Host;
             if (ct.IsCancellationRequested) return session?.Host;
 
-            var skip = new List<string>();
+            var candidates = new List<string>();
             // The list holds hosts to probe directly; the set holds every host already probed, so
             // the mDNS pass never probes one twice.
-            if (!string.IsNullOrEmpty(saved) && saved != current) skip.Add(saved);
-            if (!skip.Contains(ap) && ap != current) skip.Add(ap);
-            var dead = new HashSet<string>(skip, StringComparer.OrdinalIgnoreCase);
-            if (current != null) dead.Add(current);
+            if (!string.IsNullOrEmpty(saved) && saved != current) candidates.Add(saved);
+            if (!candidates.Contains(ap) && ap != current) candidates.Add(ap);
+            var probed = new HashSet<string>(candidates, StringComparer.OrdinalIgnoreCase);
+            if (current != null) probed.Add(current);
 
             var group = CancellationTokenSource.CreateLinkedTokenSource(ct);
             try
             {
                 var tasks = new List<Task<PedalProbe.Reach>>();
-                foreach (var c in skip) tasks.Add(PedalProbe.Probe(c, group.Token));
+                foreach (var c in candidates) tasks.Add(PedalProbe.Probe(c, group.Token));
                 tasks.Add(Task.Run(async () =>
                 {
                     var found = await MdnsDiscovery.Discover(TimeSpan.FromSeconds(2.2), group.Token);
@@ -177,9 +177,9 @@ namespace GalviLix
                     foreach (var h in found.Concat(new[] { "http://galvilix.local" }))
                     {
                         if (group.IsCancellationRequested) return null;
-                        if (dead.Contains(h)) continue;
-                        var x = await PedalProbe.Probe(h, group.Token);
-                        if (x != null) return x;
+                        if (probed.Contains(h)) continue;
+                        var reach = await PedalProbe.Probe(h, group.Token);
+                        if (reach != null) return reach;
                     }
                     return null;
                 }, group.Token));
@@ -203,8 +203,7 @@ namespace GalviLix
                     if (reach == null) continue; // candidato morto
                     // Only a non-AP host of the same unit ends the search early; a non-AP host of
                     // another unit is ignored.
-                    bool sameUnitBeat = reach.SameUnit(session);
-                    if (!reach.ViaAp && sameUnitBeat) { group.Cancel(); return reach.Host; }
+                    if (!reach.ViaAp && reach.SameUnit(session)) { group.Cancel(); return reach.Host; }
                     // The first AP host seen starts its own 1.5 s window; later AP hosts do not
                     // restart it.
                     if (reach.ViaAp && apFallback == null) { apFallback = reach.Host; grace = Task.Delay(1500, group.Token); }
