@@ -7,7 +7,7 @@ namespace GalviLix
     /// Arquivo em %LOCALAPPDATA%\GalviLix\galvilix.log; apagado ao passar de 512 KB.</summary>
     public static class Log
     {
-        private static readonly string Path_ = System.IO.Path.Combine(
+        private static readonly string LogFile = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalviLix", "galvilix.log");
         /// <summary>
         /// Callers on pool threads and the UI thread share one file; the lock keeps size check,
@@ -20,12 +20,12 @@ namespace GalviLix
             {
                 lock (Lock)
                 {
-                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_));
-                    var fi = new FileInfo(Path_);
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(LogFile));
+                    var fi = new FileInfo(LogFile);
                     // Past 512 KB the whole log is deleted rather than trimmed, so earlier history
                     // is lost.
-                    if (fi.Exists && fi.Length > 512 * 1024) File.Delete(Path_);
-                    File.AppendAllText(Path_, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {msg}\r\n");
+                    if (fi.Exists && fi.Length > 512 * 1024) File.Delete(LogFile);
+                    File.AppendAllText(LogFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {msg}\r\n");
                 }
             }
             catch { }

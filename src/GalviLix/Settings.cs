@@ -10,7 +10,7 @@ namespace GalviLix
     {
         private static readonly string Dir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalviLix");
-        private static readonly string File_ = Path.Combine(Dir, "settings.json");
+        private static readonly string SettingsFile = Path.Combine(Dir, "settings.json");
         private Dictionary<string, string> _kv = new Dictionary<string, string>();
 
         public Settings()
@@ -19,8 +19,8 @@ namespace GalviLix
             {
                 // A missing, unreadable or null-deserializing file falls back to an empty map; the
                 // last host is only a hint.
-                if (File.Exists(File_))
-                    _kv = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(File_)) ?? new Dictionary<string, string>();
+                if (File.Exists(SettingsFile))
+                    _kv = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsFile)) ?? new Dictionary<string, string>();
             }
             catch { _kv = new Dictionary<string, string>(); }
         }
@@ -36,7 +36,7 @@ namespace GalviLix
                 // Every set rewrites the whole file; write errors are swallowed and the value
                 // stays in memory only.
                 if (value == null) _kv.Remove("lastApiHost"); else _kv["lastApiHost"] = value;
-                try { Directory.CreateDirectory(Dir); File.WriteAllText(File_, JsonSerializer.Serialize(_kv)); } catch { }
+                try { Directory.CreateDirectory(Dir); File.WriteAllText(SettingsFile, JsonSerializer.Serialize(_kv)); } catch { }
             }
         }
     }
