@@ -41,32 +41,32 @@ namespace GalviLix
             // SO sem IPv6 fica só com a escuta v4.
             foreach (ushort p in PreferredPorts)
             {
-                TcpListener primary = null, dual = null;
+                TcpListener v4 = null, v6 = null;
                 try
                 {
                     // ExclusiveAddressUse stops another process binding the same port alongside
                     // this one.
-                    primary = new TcpListener(IPAddress.Loopback, p)
+                    v4 = new TcpListener(IPAddress.Loopback, p)
                         { ExclusiveAddressUse = true };
-                    primary.Start();
+                    v4.Start();
                 }
                 catch (SocketException)
                 {
-                    primary?.Stop();
+                    v4?.Stop();
                     continue;
                 }
                 try
                 {
-                    dual = new TcpListener(IPAddress.IPv6Loopback, p)
+                    v6 = new TcpListener(IPAddress.IPv6Loopback, p)
                         { ExclusiveAddressUse = true };
-                    dual.Start();
+                    v6.Start();
                 }
                 catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse ||
                                                  ex.SocketErrorCode == SocketError.AccessDenied)
                 {
                     // porta ocupada no IPv6: libera a v4 e tenta a próxima
-                    dual?.Stop();
-                    primary.Stop();
+                    v6?.Stop();
+                    v4.Stop();
                     Log.Info($"servidor local: porta {p} ocupada no IPv6, tentando a proxima");
                     continue; // → próxima porta
                 }
@@ -74,7 +74,7 @@ namespace GalviLix
                 {
                     // Any other IPv6 error is treated as no IPv6 support and the port is kept with
                     // v4 only.
-                    dual = null; // SO sem IPv6: v4-only
+                    v6 = null; // SO sem IPv6: v4-only
                 }
                 Port = p;
                 // The port changes the page's origin, so browser storage from the preferred port
@@ -82,8 +82,8 @@ namespace GalviLix
                 if (p != PreferredPorts[0])
                     Log.Info($"servidor local: porta {PreferredPorts[0]} ocupada por outro programa;" +
                              $" usando {p} (dados locais do editor ficam separados)");
-                _listeners.Add(primary);
-                if (dual != null) _listeners.Add(dual);
+                _listeners.Add(v4);
+                if (v6 != null) _listeners.Add(v6);
                 foreach (var l in _listeners) _ = AcceptLoop(l, _cts.Token);
                 return;
             }
